@@ -133,7 +133,7 @@ namespace CSpaceEngine
         {
             string creStr = "";
 
-            if (wayOfCreation == CreationInfo.NONE)
+            if (wayOfCreation == CreationInfo.NO_WAY)
             {
                 creStr = "sehogy";
             }

@@ -1,5 +1,5 @@
 using System;
-using Sytavia.CSpaceEngine.CalmaGL;
+using Sytavia.OGL;
 using Sytavia.CSpaceEngine.FixedArithmetic;
 
 namespace Sytavia.CSpaceEngine

@@ -963,6 +963,15 @@ namespace Sytavia.CSpaceEngine
             }
         }
 
+        /// <summary>
+        /// How a player is controlled, as RTSServer tells the clients in a PlayerDescriptor.
+        /// </summary>
+        public enum PlayerTypes
+        {
+            HUMAN = NetworkPacket.PlayerDescriptor.HUMAN_CONTROLLED,
+            AGENT = NetworkPacket.PlayerDescriptor.NETWORK_CONTROLLED
+        }
+
         public struct IssueCommandStruct
         {
             public UnitBase.Action action;

@@ -61,7 +61,7 @@ public abstract class RTSClient
 		{
 			switch (np.type) {
 			case NetworkPacket.PacketType.PLAYER_INFO:
-				PlayerList list = np.players;
+				NetworkPacket.PlayerDescriptor[] list = np.players;
 				break;
 			case NetworkPacket.PacketType.COMMANDS:
 				engine.setPauseAt(np.commands.frame);
