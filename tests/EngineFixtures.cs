@@ -226,8 +226,28 @@ public class World
 		} );
 	}
 
+	public void Train( UnitBase producer, int index, UnitBase.Action action = UnitBase.Action.ADDTOTRAINING )
+	{
+		engine.addToPending( new CommandStruct { actionType = action, selectedUnitIds = new[] { producer.getId() }, targetUnitId = index } );
+	}
+
 	public static double Distance( UnitBase a, VectorFixed b )
 	{
 		return ~( a.getPosition() - b );
 	}
+}
+
+/// <summary>A finished unit with 10 of its 100 hit points left.</summary>
+public class Wreck : TestUnit
+{
+	public Wreck( VectorFixed p, PlayerBase o ) : base( p, o ) { hitPoints = 10; }
+	public override Fixed getTrainingTime() { return 2; }
+	public override Fixed[] getCost() { return new Fixed[] { 100, 100 }; }
+}
+
+/// <summary>Lives one unit of time: 25 ticks.</summary>
+public class Flare : TestUnit
+{
+	public Flare( VectorFixed p, PlayerBase o ) : base( p, o ) { }
+	public override Fixed getLifetime() { return 1; }
 }

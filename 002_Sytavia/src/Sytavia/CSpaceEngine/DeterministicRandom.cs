@@ -30,7 +30,8 @@ namespace Sytavia.CSpaceEngine
         /// </summary>
         public static Fixed nextFixed(Fixed min, Fixed max)
         {
-            Fixed fraction = (Fixed)(long)next() / (Fixed)(1L << 32);
+            // The 32 random bits as the fraction bits of a Fixed: a value in [0, 1).
+            Fixed fraction = new Fixed(next());
             return min + (max - min) * fraction;
         }
     }
