@@ -18,6 +18,14 @@ public class TestPlayer : PlayerBase
 		scoreRefreshInterval = 0;
 	}
 
+	/// <summary>
+	/// A player of a network game, with the id that every machine gives it.
+	/// </summary>
+	public TestPlayer( string name, int team, bool human, int id )
+		: base( name, new Vector3D { x = 1 }, human, false, !human, team, id )
+	{
+	}
+
 	public List< UnitBase > selected { get { return selectedUnits; } }
 	public List< UnitBase > owned { get { return units; } }
 	public void stopSelected() { stopSelectedUnits(); }

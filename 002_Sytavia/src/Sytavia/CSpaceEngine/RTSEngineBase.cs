@@ -40,9 +40,9 @@ namespace Sytavia.CSpaceEngine
         protected Fixed mapSize;
 
         /// <summary>
-        /// The frame from which ticks are held; int.MaxValue when nothing holds.
+        /// In a network game, the frame from which ticks are held.
         /// </summary>
-        protected int pauseAt = int.MaxValue;
+        protected int pauseAt;
 
         protected List<CommandStruct> pendingCommands = new List<CommandStruct>();
 
@@ -79,12 +79,19 @@ namespace Sytavia.CSpaceEngine
         }
 
         /// <summary>
-        /// Called by the RTSClient that joins this engine to a host: its ticks wait for the host.
+        /// Called by the RTSClient that joins this engine to a host.
         /// </summary>
         internal void setClient(RTSClient c)
         {
             client = c;
-            pauseAt = 0;
+        }
+
+        /// <summary>
+        /// A client, or a host with clients: the frames run in step with the other machines.
+        /// </summary>
+        protected bool isNetworked()
+        {
+            return client != null || (server != null && server.getLinks().Count > 0);
         }
 
         /// <summary>
@@ -93,11 +100,9 @@ namespace Sytavia.CSpaceEngine
         /// </summary>
         public void startGame(NetworkPacket.GameSetupInfo setup)
         {
-            bool networked = client != null;
             if (server != null && server.getLinks().Count > 0)
             {
                 server.broadcastStartGame(setup.mapSize, setup.seed1, setup.seed2, setup.meteorCount, setup.unitCount);
-                networked = true;
             }
             UnitBase.resetIds();
             UnitBase.resetUpgrades();
@@ -111,7 +116,7 @@ namespace Sytavia.CSpaceEngine
             pendingCommands.Clear();
             outgoingCommands.Clear();
             pausedInterval = 0;
-            pauseAt = networked ? 0 : int.MaxValue;
+            pauseAt = 0;
         }
 
         /// <summary>
@@ -120,7 +125,7 @@ namespace Sytavia.CSpaceEngine
         /// </summary>
         public void setPauseAt(int frame)
         {
-            if (frame > pauseAt || pauseAt == int.MaxValue)
+            if (frame > pauseAt)
             {
                 pauseAt = frame;
             }
@@ -139,7 +144,7 @@ namespace Sytavia.CSpaceEngine
                 outgoingCommands.Add(cs);
                 return true;
             }
-            if (local && server != null && server.getLinks().Count > 0)
+            if (local && isNetworked())
             {
                 NetworkPacket np = commandsPacket(worldTimer + commandLatency, new CommandStruct[] { cs });
                 server.sendToAll(np);
@@ -186,7 +191,7 @@ namespace Sytavia.CSpaceEngine
             {
                 client.control();
             }
-            paused = pausedInterval > 0 || worldTimer >= pauseAt;
+            paused = pausedInterval > 0 || (isNetworked() && worldTimer >= pauseAt);
             if (pausedInterval > 0)
             {
                 pausedInterval--;

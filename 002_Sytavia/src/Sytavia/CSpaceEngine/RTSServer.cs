@@ -171,7 +171,7 @@ namespace Sytavia.CSpaceEngine
                                 NetworkPacket npx = new NetworkPacket();
                                 npx.type = NetworkPacket.PacketType.VERSION_MISMATCH;
                                 npx.myVersion = gameVersion;
-                                npx.version = np.version;
+                                npx.version = np.myVersion;
                                 l.send(npx);
                             }
                             okay = false;

@@ -105,7 +105,7 @@ public class TcpLink
 					packetsReady.Enqueue(np);
 					alreadyRead.SetLength(0);
 					alreadyRead.Seek(0, SeekOrigin.Begin);
-					return;
+					status = TcpLinkState.IDLE;
 				}
 
 			}
