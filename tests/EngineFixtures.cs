@@ -98,10 +98,12 @@ public class Rock : TestUnit
 	public override Warehouse getStartingContent() { return new Warehouse( new Fixed[] { 30, 10 } ); }
 }
 
-/// <summary>A harvester that also builds and repairs.</summary>
+/// <summary>A harvester that also builds depots and repairs.</summary>
 public class Drone : TestUnit
 {
+	static List< ITrainable > trains;
 	static Drone() { prototypes[ 1 ] = new Drone( VectorFixed.NULL, null ); }
+	protected override List< ITrainable > getTrains() { return trains ?? ( trains = new List< ITrainable > { new Depot( VectorFixed.NULL, null ) } ); }
 	public Drone( VectorFixed p, PlayerBase o ) : base( p, o ) { }
 	public override bool canHarvest() { return true; }
 	public override bool canBuild() { return true; }
@@ -192,11 +194,13 @@ public class World
 	public readonly TestPlayer me = new TestPlayer( "me", 1 );
 	public readonly TestPlayer enemy = new TestPlayer( "enemy", 2, false );
 
-	public World()
+	public World( params PlayerBase[] more )
 	{
 		engine.addPlayer( neutral );
 		engine.addPlayer( me );
 		engine.addPlayer( enemy );
+		foreach ( PlayerBase p in more )
+			engine.addPlayer( p );
 		engine.startGame( new NetworkPacket.GameSetupInfo { mapSize = 1000, seed1 = 7, seed2 = 11 } );
 	}
 

@@ -998,6 +998,16 @@ namespace Sytavia.CSpaceEngine
             }
         }
 
+        internal ReadOnlyCollection<UnitBase> getUnits()
+        {
+            return units.AsReadOnly();
+        }
+
+        internal ICollection<UnitBase> getVisibleUnits()
+        {
+            return visibleExternalUnits.Keys;
+        }
+
         internal Dictionary<Type, bool> getOwnUnitTypes()
         {
             Dictionary<Type, bool> d = new Dictionary<Type, bool>();

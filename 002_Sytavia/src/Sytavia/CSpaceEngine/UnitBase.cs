@@ -2059,6 +2059,11 @@ namespace Sytavia.CSpaceEngine
 			}
 		}
 		
+		internal bool isIdle()
+		{
+			return action == Action.IDLE;
+		}
+
 		public bool isUnderAttack()
 		{
 			// Stays true for UNDERATTACKTIMER+1 ticks after the last hit, since the timer counts
