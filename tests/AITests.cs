@@ -67,7 +67,7 @@ public class AITests
 		Assert.Equal( UnitProperty.FIXED | UnitProperty.SELF_DESTRUCTIVE, bullet.properties );
 		Assert.Equal( new Research[] { ( Research )armory.unit }, fighter.prerequisitments );
 
-		Depot.trains.Add( new Blueprint() );
+		Depot.menu.Add( new Blueprint() );
 		try
 		{
 			w.me.suggestRecacheAttributes();
@@ -75,7 +75,7 @@ public class AITests
 		}
 		finally
 		{
-			Depot.trains.RemoveAt( 2 );
+			Depot.menu.RemoveAt( 2 );
 			w.me.suggestRecacheAttributes();
 		}
 	}

@@ -81,6 +81,32 @@ public class AlGlNetTests
 		}
 	}
 
+	static Color OnScreen( Form f )
+	{
+		using ( Bitmap b = new Bitmap( 1, 1 ) )
+		{
+			using ( Graphics g = Graphics.FromImage( b ) )
+				g.CopyFromScreen( f.PointToScreen( new Point( 30, 30 ) ), Point.Empty, new Size( 1, 1 ) );
+			return b.GetPixel( 0, 0 );
+		}
+	}
+
+	[Fact]
+	public void SwappingBuffersShowsWhatWasDrawn()
+	{
+		using ( Form f = OpenGLForm() )
+		{
+			OpenGLLibrary.glXSwapBuffers( OpenGL.dpyhandle, f.Handle );
+			OpenGLLibrary.glColor4ub( 255, 0, 0, 255 );
+			OpenGL.FillRectangle( -1, -1, 1, 1 );
+			Thread.Sleep( 100 );
+			AssertColor( Color.Black, OnScreen( f ) );
+			OpenGLLibrary.glXSwapBuffers( OpenGL.dpyhandle, f.Handle );
+			Thread.Sleep( 100 );
+			AssertColor( Color.Red, OnScreen( f ) );
+		}
+	}
+
 	[Fact]
 	public void AssertionThrowsOnAPendingGLError()
 	{

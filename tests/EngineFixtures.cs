@@ -101,9 +101,9 @@ public class Rock : TestUnit
 /// <summary>A harvester that also builds depots and repairs.</summary>
 public class Drone : TestUnit
 {
-	static List< ITrainable > trains;
+	static List< ITrainable > menu;
 	static Drone() { prototypes[ 1 ] = new Drone( VectorFixed.NULL, null ); }
-	protected override List< ITrainable > getTrains() { return trains ?? ( trains = new List< ITrainable > { new Depot( VectorFixed.NULL, null ) } ); }
+	protected override List< ITrainable > getTrains() { return menu ?? ( menu = new List< ITrainable > { new Depot( VectorFixed.NULL, null ) } ); }
 	public Drone( VectorFixed p, PlayerBase o ) : base( p, o ) { }
 	public override bool canHarvest() { return true; }
 	public override bool canBuild() { return true; }
@@ -115,7 +115,7 @@ public class Drone : TestUnit
 public class Depot : TestUnit
 {
 	static Depot() { prototypes[ 2 ] = new Depot( VectorFixed.NULL, null ); }
-	public static readonly List< ITrainable > trains = new List< ITrainable > { new Drone( VectorFixed.NULL, null ), new Armory() };
+	public static readonly List< ITrainable > menu = new List< ITrainable > { new Drone( VectorFixed.NULL, null ), new Armory() };
 	public Depot( VectorFixed p, PlayerBase o ) : base( p, o ) { }
 	public override Fixed getSize() { return 3; }
 	public override Fixed getMaxHitPoints() { return 500; }
@@ -125,7 +125,7 @@ public class Depot : TestUnit
 	public override bool isInternalBuilt() { return false; }
 	public override Fixed getTrainingTime() { return 2; }
 	public override Fixed[] getCost() { return new Fixed[] { 100, 100 }; }
-	protected override List< ITrainable > getTrains() { return trains; }
+	protected override List< ITrainable > getTrains() { return menu; }
 }
 
 /// <summary>A projectile: flies straight and hits for 10.</summary>

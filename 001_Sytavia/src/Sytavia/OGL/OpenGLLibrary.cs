@@ -100,6 +100,15 @@ namespace Sytavia.OGL
 		public static extern int glGetError();
 
 		[DllImport( libname )]
+		public static extern void glEnable( uint cap );
+
+		[DllImport( libname )]
+		public static extern void glDisable( uint cap );
+
+		[DllImport( libname )]
+		public static extern void glScalef( float x, float y, float z );
+
+		[DllImport( libname )]
 		public static extern void glGenTextures( int n, out uint textures );
 
 		[DllImport( libname )]
@@ -130,6 +139,12 @@ namespace Sytavia.OGL
 		[DllImport( libname )]
 		public static extern bool glXMakeCurrent( IntPtr dpy, IntPtr drawable, IntPtr ctx );
 
+		/// <summary>
+		/// Shows what was drawn on a double-buffered drawable.
+		/// </summary>
+		[DllImport( libname )]
+		public static extern void glXSwapBuffers( IntPtr dpy, IntPtr drawable );
+
 		[DllImport( libname )]
 		public static extern IntPtr wglCreateContext( IntPtr hdc );
 
@@ -144,5 +159,8 @@ namespace Sytavia.OGL
 
 		[DllImport( GDIlibname )]
 		public static extern int SetPixelFormat( IntPtr hdc, int format, ref PIXELFORMATDESCRIPTOR ppfd );
+
+		[DllImport( GDIlibname )]
+		public static extern int SwapBuffers( IntPtr hdc );
 	}
 }
