@@ -110,6 +110,13 @@ namespace Example
 				human.selectUnits( world( dragStart ), world( e.Location ), ( inside, selected ) => inside );
 		}
 
+		protected override void OnFormClosing( FormClosingEventArgs e )
+		{
+			timer.Stop();
+			Sound.Close();
+			base.OnFormClosing( e );
+		}
+
 		protected override void OnKeyDown( KeyEventArgs e )
 		{
 			if ( e.KeyCode == Keys.Escape )

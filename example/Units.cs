@@ -24,13 +24,15 @@ namespace Example
 	static class Sound
 	{
 		static uint source;
+		static IntPtr device, context;
 
 		public static void Init()
 		{
-			IntPtr device = OpenALLibrary.alcOpenDevice( IntPtr.Zero );
+			device = OpenALLibrary.alcOpenDevice( IntPtr.Zero );
 			if ( device == IntPtr.Zero )
 				return;
-			OpenALLibrary.alcMakeContextCurrent( OpenALLibrary.alcCreateContext( device, IntPtr.Zero ) );
+			context = OpenALLibrary.alcCreateContext( device, IntPtr.Zero );
+			OpenALLibrary.alcMakeContextCurrent( context );
 			OpenALLibrary.alutInitWithoutContext( IntPtr.Zero, IntPtr.Zero );
 			// A tenth of a second of 8-bit 8 kHz square wave, as a WAV file in memory.
 			MemoryStream ms = new MemoryStream();
@@ -48,6 +50,15 @@ namespace Example
 			OpenALLibrary.alGenSources( 1, sources );
 			source = sources[ 0 ];
 			OpenALLibrary.alSourcei( source, OpenALLibrary.AL_BUFFER, ( int )buffer );
+		}
+
+		public static void Close()
+		{
+			if ( device == IntPtr.Zero )
+				return;
+			OpenALLibrary.alcMakeContextCurrent( IntPtr.Zero );
+			OpenALLibrary.alcDestroyContext( context );
+			OpenALLibrary.alcCloseDevice( device );
 		}
 
 		public static void Play( double x, double y )

@@ -135,7 +135,8 @@ namespace Sytavia.CSpaceEngine
         /// Schedules a command. A local player's command runs at the next frame; in a network
         /// game a client sends it to the server, which gives it its frame, and the host sends it
         /// to every client to run at the same frame here and there. A command from the network
-        /// (local false) is due at the frame last let run; false when that frame has already run.
+        /// (local false) is due at the pause frame, which no machine has run yet; false when that
+        /// frame has already run.
         /// </summary>
         public bool addToPending(CommandStruct cs, bool local = true)
         {
