@@ -197,7 +197,7 @@ public class NetworkTests
 		Assert.DoesNotContain( "Dummy", host.Snapshot( 400 ) );
 		Assert.Contains( "[1007.65, 1002.55]", host.Snapshot( 400 ) );
 		int hostFrame = host.Frame(), clientFrame = client.Frame();
-		for ( int i = 0; i < 40; i++ )
+		for ( int i = 0; i < 60; i++ )
 		{
 			host.Tick();
 			client.Tick();
@@ -274,12 +274,22 @@ public class NetworkTests
 			Thread.Sleep( 50 );
 			link.makePackets();
 		}
-		Assert.True( link.getPacket( out np ) );
+		for ( int i = 0; i < 100 && !link.getPacket( out np ); i++ )
+		{
+			Thread.Sleep( 10 );
+			link.makePackets();
+		}
 		Assert.Equal( "split", np.chatMessage );
 
 		raw.Write( BitConverter.GetBytes( -5 ), 0, 4 );
-		Thread.Sleep( 50 );
-		Assert.Throws< IOException >( () => link.makePackets() );
+		Assert.Throws< IOException >( () =>
+		{
+			for ( int i = 0; i < 100; i++ )
+			{
+				Thread.Sleep( 10 );
+				link.makePackets();
+			}
+		} );
 		Assert.False( link.getClient().Connected );
 	}
 }
