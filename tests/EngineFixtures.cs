@@ -169,7 +169,7 @@ public class ArmoredDummy : Dummy
 	public override Fixed getNormalArmor() { return 10; }
 }
 
-/// <summary>Gives fighters 5 damage and lets depots train fighters.</summary>
+/// <summary>Gives fighters 5 damage, drones a starting load of 5 and lets depots train fighters.</summary>
 public class Armory : Research
 {
 	public override object getTexture() { return null; }
@@ -181,6 +181,7 @@ public class Armory : Research
 		return new Dictionary< Type, Upgrade >
 		{
 			{ typeof( Fighter ), new Upgrade { damageBonus = 5 } },
+			{ typeof( Drone ), new Upgrade { startingContentModification = new Warehouse( new Fixed[] { 5, 0 } ) } },
 			{ typeof( Depot ), new Upgrade { newStuff = new List< ITrainable > { new Fighter( VectorFixed.NULL, null ) } } },
 		};
 	}

@@ -119,6 +119,8 @@ public class ProductionTests
 		Assert.False( depot.isTrainingInProgress() );
 		Assert.Equal( 5, ( double )mine.cachedDamage );
 		Assert.Equal( 0, ( double )other.cachedDamage );
+		Assert.Equal( 5, ( double )new Drone( At( 0, 0 ), w.me ).getContent().getSumResources() );
+		Assert.True( new Drone( At( 0, 0 ), w.enemy ).getContent().empty() );
 		Assert.Contains( depot.getCurrentTrains(), t => t is Fighter );
 		Assert.DoesNotContain( theirs.getCurrentTrains(), t => t is Fighter );
 	}

@@ -1147,6 +1147,10 @@ namespace Sytavia.CSpaceEngine
 			if ( what.startingContentModification != null )
 			{
 				Warehouse v = new Warehouse( what.startingContentModification );
+				if ( u.startingContentModification == null )
+				{
+					u.startingContentModification = new Warehouse();
+				}
 				v.transferAll( u.startingContentModification );
 			}
 			u.trainingTimeBonus += what.trainingTimeBonus;
