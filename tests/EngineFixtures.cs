@@ -42,7 +42,6 @@ public abstract class TestUnit : UnitBase
 
 	public static VectorFixed At( double x, double y ) { return new VectorFixed( x, y, 0 ); }
 	public Fixed cachedDamage { get { return damage; } }
-	public Fixed cachedMaxHitPoints { get { return maxHitPoints; } }
 	public int sounds;
 
 	public override void show( bool asSelected ) { }

@@ -70,7 +70,6 @@ public class Peer : MarshalByRefObject
 	public int Links() { return server.getLinks().Count; }
 	public string Events() { return server.getEventString(); }
 	public int Frame() { return engine.worldTimer; }
-	public bool Paused() { return engine.paused; }
 
 	public void Close()
 	{

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 
 namespace Sytavia.CSpaceEngine.FixedArithmetic
 {
@@ -172,11 +171,6 @@ namespace Sytavia.CSpaceEngine.FixedArithmetic
         public override int GetHashCode()
         {
             return raw.GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return ((double)this).ToString(CultureInfo.InvariantCulture);
         }
 
         public static Fixed abs(Fixed a)
