@@ -130,17 +130,20 @@ public class AlGlNetTests
 			OpenGL.DrawImage( plain, -1, -1, 1, 1 );
 			AssertColor( Color.Lime, Pixel( 16, 16 ) );
 
-			Bitmap bm = new Bitmap( 2, 2 );
-			bm.SetPixel( 0, 0, Color.Red );
-			bm.SetPixel( 1, 0, Color.Red );
-			bm.SetPixel( 0, 1, Color.Blue );
-			bm.SetPixel( 1, 1, Color.Blue );
+			// A red top row and a blue left column, upright in GL's y-up view: the texture's
+			// first row (the bitmap's bottom row) at y.
+			Bitmap bm = new Bitmap( 4, 4 );
+			for ( int i = 0; i < 4; i++ )
+			{
+				bm.SetPixel( i, 0, Color.Red );
+				bm.SetPixel( 0, i, Color.Blue );
+			}
 			Texture fromBitmap = new Texture( bm );
 			fromBitmap.SetTexParami( OpenGLLibrary.GL_TEXTURE_MAG_FILTER, OpenGLLibrary.GL_NEAREST );
-			// DrawImage runs t along x: the texture's top (the bitmap's top row) is on the right.
 			OpenGL.DrawImage( fromBitmap, 0, -1, 1, 2 );
-			AssertColor( Color.Red, Pixel( 60, 30 ) );
-			AssertColor( Color.Blue, Pixel( 36, 30 ) );
+			AssertColor( Color.Red, Pixel( 60, 62 ) );
+			AssertColor( Color.Blue, Pixel( 34, 30 ) );
+			AssertColor( Color.Black, Pixel( 60, 30 ) );
 
 			Texture.BindNone();
 			OpenGLLibrary.glColor4ub( 255, 255, 255, 255 );
@@ -175,21 +178,31 @@ public class AlGlNetTests
 			Assert.True( font.TextLength( "WWW" ) > font.TextLength( "iii" ) );
 			Assert.Equal( 5, font.GetFitChar( "Hello world", hello - 0.001f ) );
 			Assert.Equal( 11, font.GetFitChar( "Hello world", 100 ) );
+			// '~' is followed by an unmapped code point; its own glyph is still stored.
+			Assert.True( font.TextLength( "a~" ) > font.TextLength( "a" ) );
 
 			glEnable( OpenGLLibrary.GL_TEXTURE_2D );
 			OpenGLLibrary.glColor4ub( 255, 255, 255, 255 );
 			float len;
 			font.DrawText( -1, -0.25f, "Hello", out len );
+			font.DrawText( -1, 0.5f, "~" );
 			glDisable( OpenGLLibrary.GL_TEXTURE_2D );
 			OpenGL.Assertion( "DrawText" );
 			Assert.Equal( hello, len, 4 );
-			int lit = 0;
-			for ( int x = 0; x < 64; x++ )
-				for ( int y = 20; y < 44; y++ )
-					if ( Pixel( x, y ).R > 128 )
-						lit++;
-			Assert.True( lit > 20, "glyph pixels drawn: " + lit );
+			Assert.True( Lit( 20, 44 ) > 20, "glyph pixels drawn: " + Lit( 20, 44 ) );
+			Assert.True( Lit( 46, 64 ) > 5, "'~' pixels drawn: " + Lit( 46, 64 ) );
 		}
+	}
+
+	// The pixels with a bright red in rows y0 to y1 - 1.
+	static int Lit( int y0, int y1 )
+	{
+		int lit = 0;
+		for ( int x = 0; x < 64; x++ )
+			for ( int y = y0; y < y1; y++ )
+				if ( Pixel( x, y ).R > 128 )
+					lit++;
+		return lit;
 	}
 
 	[Fact]

@@ -93,8 +93,8 @@ namespace Sytavia.OGL
 		}
 
 		/// <summary>
-		/// White color so the texture's texels are not tinted. Texture (0,0) goes to (x,y) and s
-		/// runs along the y axis, (1,0) at (x, y+height). The texture stays bound afterwards.
+		/// White color so the texture's texels are not tinted. Texture (0,0) goes to (x,y), s runs
+		/// along x and t along y, so the texture's first row is at y. The texture stays bound afterwards.
 		/// </summary>
 		public static void DrawImage( Texture tx, float x, float y, float width, float height )
 		{
@@ -103,11 +103,11 @@ namespace Sytavia.OGL
 			OpenGLLibrary.glBegin( OpenGLLibrary.GL_QUADS );
 			OpenGLLibrary.glTexCoord2f( 0, 0 );
 			OpenGLLibrary.glVertex2f( x, y );
-			OpenGLLibrary.glTexCoord2f( 1, 0 );
+			OpenGLLibrary.glTexCoord2f( 0, 1 );
 			OpenGLLibrary.glVertex2f( x, y + height );
 			OpenGLLibrary.glTexCoord2f( 1, 1 );
 			OpenGLLibrary.glVertex2f( x + width, y + height );
-			OpenGLLibrary.glTexCoord2f( 0, 1 );
+			OpenGLLibrary.glTexCoord2f( 1, 0 );
 			OpenGLLibrary.glVertex2f( x + width, y );
 			OpenGLLibrary.glEnd();
 		}

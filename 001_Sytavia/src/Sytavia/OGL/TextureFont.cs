@@ -155,6 +155,12 @@ namespace Sytavia.OGL
 
 				if(!added[glyph_index])
 				{
+					err = FreeTypeLibrary.FT_Load_Glyph(face, (uint)glyph_index, 0);
+					if(err != 0)
+					{
+						throw(new Exception("FTFONT::FTFONT could not create textures"));
+					}
+
 					fac = (FT_FaceRec)Marshal.PtrToStructure(face, typeof(FT_FaceRec));
 					added[glyph_index] = true;
 
@@ -258,12 +264,6 @@ namespace Sytavia.OGL
 				}
 
 				Descs[c] = Descmap[glyph_index];
-
-				err = FreeTypeLibrary.FT_Load_Glyph(face, (uint)glyph_index, 0);
-				if(err != 0)
-				{
-					throw(new Exception("FTFONT::FTFONT could not create textures"));
-				}
 			}
 
 			// The last, partly filled plane is uploaded here, because the loop only uploads full
@@ -342,7 +342,7 @@ namespace Sytavia.OGL
 			{
 				char c = Text[cn];
 
-				GLYPHPOSDESC d = Descs[(c % 65536) + 1];
+				GLYPHPOSDESC d = Descs[c % 65536];
 				byte plane;
 
 				if(d == null) continue;
@@ -391,7 +391,7 @@ namespace Sytavia.OGL
 			// Stops at a NUL char. The count includes the character whose advance crossed l.
 			while(n < Text.Length && Text[n] != 0 && basex < l)
 			{
-				GLYPHPOSDESC d = Descs[Text[n] + 1];
+				GLYPHPOSDESC d = Descs[Text[n]];
 				if(d != null)
 				{
 					basex += d.ax * height / AR;
@@ -410,7 +410,7 @@ namespace Sytavia.OGL
 			{
 				char c = Text[cn];
 
-				GLYPHPOSDESC d = Descs[(ushort)c + 1];
+				GLYPHPOSDESC d = Descs[(ushort)c];
 
 				if(d == null) continue;
 
