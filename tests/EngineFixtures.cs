@@ -42,6 +42,7 @@ public abstract class TestUnit : UnitBase
 
 	public static VectorFixed At( double x, double y ) { return new VectorFixed( x, y, 0 ); }
 	public Fixed cachedDamage { get { return damage; } }
+	public Fixed cachedSize { get { return size; } }
 	public int sounds;
 
 	public override void show( bool asSelected ) { }
@@ -184,6 +185,32 @@ public class Armory : Research
 			{ typeof( Depot ), new Upgrade { newStuff = new List< ITrainable > { new Fighter( VectorFixed.NULL, null ) } } },
 		};
 	}
+}
+
+/// <summary>One upgrade for fighters: 10 cheaper, 15 more sight, 0.4 quicker to train, 1 larger.</summary>
+public class Optics : Research
+{
+	public override object getTexture() { return null; }
+	public override Fixed getTrainingTime() { return 1; }
+	public override string getName() { return "Optics"; }
+	public override Fixed[] getCost() { return new Fixed[] { 0, 100 }; }
+	public override Dictionary< Type, Upgrade > getUpgrades()
+	{
+		return new Dictionary< Type, Upgrade >
+		{
+			{ typeof( Fighter ), new Upgrade { costModification = new Fixed[] { 0, -10 }, lineOfSightBonus = 15, trainingTimeBonus = -0.4, sizeBonus = 1 } },
+		};
+	}
+}
+
+/// <summary>Trains fighters and researches Optics.</summary>
+public class Lab : TestUnit
+{
+	static readonly List< ITrainable > menu = new List< ITrainable > { new Fighter( VectorFixed.NULL, null ), new Optics() };
+	public Lab( VectorFixed p, PlayerBase o ) : base( p, o ) { }
+	public override Fixed getTurnSpeed() { return 0; }
+	public override Fixed getAcceleration() { return 0; }
+	protected override List< ITrainable > getTrains() { return menu; }
 }
 
 /// <summary>An engine with a neutral player and two players, started on a 1000 wide map.</summary>

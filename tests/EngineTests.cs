@@ -59,8 +59,14 @@ public class EngineTests
 		Depot far = w.Add( new Depot( At( -60, 0 ), w.me ) );
 		Depot near = w.Add( new Depot( At( 0, 10 ), w.me ) );
 		Drone d = w.Add( new Drone( At( 20, 0 ), w.me ) );
-		Fixed start = w.me.getResources().getSumResources();
 		w.Order( UnitBase.Action.GATHER, d, rock );
+		Assert.True( w.Until( () => d.getContent().getSumResources() >= 10 ) );
+		// Queuing a research recaches the owner's units; the harvester keeps its load.
+		Fixed load = d.getContent().getSumResources();
+		w.Train( near, 1 );
+		w.Tick( 2 );
+		Assert.Equal( ( double )load, ( double )d.getContent().getSumResources() );
+		Fixed start = w.me.getResources().getSumResources();
 		Assert.True( w.Until( () => w.me.getResources().getSumResources() != start ) );
 		Assert.True( w.me.getResources().getSumResources() >= start + 10, "a full load" );
 		Assert.True( World.Distance( d, near.getPosition() ) < 3 );

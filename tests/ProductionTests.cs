@@ -126,6 +126,29 @@ public class ProductionTests
 	}
 
 	[Fact]
+	public void AFinishedResearchChangesTheCostSightTrainingTimeAndSizeOfExistingAndNewUnits()
+	{
+		World w = new World();
+		Lab lab = w.Add( new Lab( At( 0, 0 ), w.me ) );
+		Fighter old = w.Add( new Fighter( At( 0, 10 ), w.me ) );
+		w.Train( lab, 1 );
+		w.Tick( 30 );
+		Assert.False( lab.isTrainingInProgress() );
+		Assert.Equal( 40, ( double )old.cost[ 1 ] );
+		Assert.Equal( 30, ( double )old.getCurrentLineOfSight() );
+		Assert.Equal( 2, ( double )old.cachedSize );
+
+		Fixed before = w.me.getResources().getSumResources();
+		w.Train( lab, 0 );
+		// Training time 0.6 instead of 1: 15 ticks instead of 25.
+		Assert.True( w.Until( () => w.me.owned.OfType< Fighter >().Count() == 2, 18 ) );
+		Assert.Equal( ( double )before - 40, ( double )w.me.getResources().getSumResources() );
+		Fighter trained = w.me.owned.OfType< Fighter >().Last();
+		Assert.Equal( 30, ( double )trained.getCurrentLineOfSight() );
+		Assert.Equal( 2, ( double )trained.cachedSize );
+	}
+
+	[Fact]
 	public void CancellingAQueuedResearchPutsItBackOnTheMenu()
 	{
 		World w = new World();

@@ -906,12 +906,12 @@ namespace Sytavia.CSpaceEngine
 
         public bool takeItsCost(UnitBase unit)
         {
-            return resources.transferResources(null, unit.getCost());
+            return resources.transferResources(null, unit.cost);
         }
 
         public bool canAfford(UnitBase u)
         {
-            return resources.hasEnoughResources(u.getCost());
+            return resources.hasEnoughResources(u.cost);
         }
 
         public void reset()

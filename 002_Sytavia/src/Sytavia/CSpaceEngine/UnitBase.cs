@@ -175,6 +175,7 @@ namespace Sytavia.CSpaceEngine
 		protected DamageType damageType;
 		protected bool aimNeeded;
 		protected bool limitedLifetime;
+		protected Fixed lifeTime;
 		protected Fixed projectileSpeed;
 		protected bool autoAttackable;
 		protected bool isAutomaticAttack;
@@ -256,6 +257,17 @@ namespace Sytavia.CSpaceEngine
 		public abstract object getTexture();
 		
 		public abstract Fixed getTrainingTime();
+
+		// Trained, a unit takes the time and the cost of its owner's upgrades.
+		Fixed ITrainable.getTrainingTime()
+		{
+			return trainingTime;
+		}
+
+		Fixed[] ITrainable.getCost()
+		{
+			return cost;
+		}
 		
 		/// <summary>
 		/// Lejátssza azt a hangot, amit akkor szokott adni az objektum,
@@ -849,7 +861,7 @@ namespace Sytavia.CSpaceEngine
 				Fixed normalWorkRate = 0.04;
 				// Each tick restores consume = 0.04 / trainingTime of max HP. Example: training
 				// time 20 gives 0.002 per tick, 500 ticks from zero to full.
-				Fixed consume = normalWorkRate / targetUnit.getTrainingTime();
+				Fixed consume = normalWorkRate / targetUnit.trainingTime;
 				// Repair of a finished structure is paid per tick in proportion to its cost;
 				// construction of a placed structure is not charged here. Running out of resources
 				// stops the repair.
@@ -1067,10 +1079,13 @@ namespace Sytavia.CSpaceEngine
 			}
 			u.capacityBonus += what.capacityBonus;
 			u.cooldownBonus += what.cooldownBonus;
-			// Cost changes are only summed into an existing array. A null costModification on the
-			// accumulated upgrade stays null, and a null one on what with an existing one throws.
-			if ( u.costModification != null )
+			// The accumulated cost change starts at zero for every resource.
+			if ( what.costModification != null )
 			{
+				if ( u.costModification == null )
+				{
+					u.costModification = new Fixed[ Warehouse.resourceTypeCount ];
+				}
 				for ( int i = 0; i < u.costModification.Length; ++i )
 				{
 					u.costModification[ i ] += what.costModification[ i ];
@@ -1161,14 +1176,12 @@ namespace Sytavia.CSpaceEngine
 			}
 			
 			u.workRateBonus += what.workRateBonus;
-			// The recache request comes before the last two bonuses are added, so it relies on
-			// recache happening after this method returns.
+			u.lineOfSightBonus += what.lineOfSightBonus;
+			u.projectileSpeedBonus += what.projectileSpeedBonus;
 			if ( forPlayer != null )
 			{
 				forPlayer.suggestRecacheAttributes();
 			}
-			u.lineOfSightBonus += what.lineOfSightBonus;
-			u.projectileSpeedBonus += what.projectileSpeedBonus;
 		}
 		
 		internal void recacheAttributes( PlayerBase forPlayer )
@@ -1205,6 +1218,7 @@ namespace Sytavia.CSpaceEngine
 				}
 			}
 
+			size = getSize() + u.sizeBonus;
 			maxHitPoints = getMaxHitPoints() + u.hpBonus;
 			acceleration = getAcceleration() + u.accelerationBonus;
 			if ( u.weaponReplace != null )
@@ -1261,13 +1275,16 @@ namespace Sytavia.CSpaceEngine
 			electricArmor = getElectricArmor() + u.electricArmorBonus;
 			trainingTime = getTrainingTime() + u.trainingTimeBonus;
 			
-			// Recaching resets the carried content to the starting content, discarding whatever
-			// the unit held.
-			content = new Warehouse( getStartingContent() );
-			if ( u.startingContentModification != null )
+			// A new unit (no content yet), a queued one or a prototype starts with the starting
+			// content; a unit in the game keeps whatever it holds.
+			if ( content == null || !deep )
 			{
-				Warehouse w = new Warehouse( u.startingContentModification );
-				w.transferAll( content );
+				content = new Warehouse( getStartingContent() );
+				if ( u.startingContentModification != null )
+				{
+					Warehouse w = new Warehouse( u.startingContentModification );
+					w.transferAll( content );
+				}
 			}
 			if ( u.madeHarvestable == null )
 			{
@@ -1362,6 +1379,7 @@ namespace Sytavia.CSpaceEngine
 				}
 				// A negative lifetime means unlimited.
 				limitedLifetime = getLifetime() >= Fixed.ZERO;
+				lifeTime = getLifetime() + u.lifeTimeModification;
 				lineOfSight = getLineOfSight() + u.lineOfSightBonus;
 				if ( u.aimNeededModification == null )
 				{
@@ -1448,11 +1466,11 @@ namespace Sytavia.CSpaceEngine
 			recacheAttributes( o );
 			if ( limitedLifetime )
 			{
-				lifeTimeRemaining = ( int )( getLifetime() * 25 );
+				lifeTimeRemaining = ( int )( lifeTime * 25 );
 			}
 		}
 
-		protected Warehouse content = new Warehouse();
+		protected Warehouse content;
 
 		/// <summary>
 		/// A fődestináció, ahova az elkészült egységek mennek.
@@ -1597,7 +1615,7 @@ namespace Sytavia.CSpaceEngine
 			v.dead = false;
 			if ( limitedLifetime )
 			{
-				v.lifeTimeRemaining = ( int )( getLifetime() * 25 ); 
+				v.lifeTimeRemaining = ( int )( lifeTime * 25 ); 
 			}
 			return v;
 		}
@@ -1611,6 +1629,7 @@ namespace Sytavia.CSpaceEngine
 			// Recaching under the new owner applies that player's upgrades to the copy.
 			object q = Clone();
 			( ( UnitBase )q ).owner = p;
+			( ( UnitBase )q ).content = null;
 			( ( UnitBase )q ).recacheAttributes( p );
 			( ( UnitBase )q ).userData = userData;
 			return q;
