@@ -202,6 +202,18 @@ public class NetworkTests
 			client.Tick();
 		}
 		Assert.True( host.Frame() > hostFrame + 20 && client.Frame() > clientFrame + 20, "neither is left paused" );
+
+		// A client that ticks twice as often as the host does not hold the host's ticks.
+		hostFrame = host.Frame();
+		for ( int i = 0; i < 600; i++ )
+		{
+			host.Tick();
+			client.Tick();
+			client.Tick();
+		}
+		Assert.True( host.Frame() - hostFrame > 300, "frames run in 600 host ticks: " + ( host.Frame() - hostFrame ) );
+		for ( int frame = 425; frame <= Math.Min( host.Frame(), client.Frame() ); frame += 25 )
+			Assert.Equal( host.Snapshot( frame ), client.Snapshot( frame ) );
 		host.Close();
 		client.Close();
 	}

@@ -61,6 +61,19 @@ public class TcpLink
 	/// </summary>
 	internal void makePackets()
 	{
+		// Every whole packet that has arrived is built; a length not yet whole waits for the next call.
+		do
+		{
+			makePacket();
+		}
+		while (status != TcpLinkState.WAITSIZE && client.Available > 0);
+	}
+
+	/// <summary>
+	/// Reads the next length or data bytes, and builds the packet once its data has arrived.
+	/// </summary>
+	private void makePacket()
+	{
 		int available = client.Available;
 		NetworkStream ns = client.GetStream();
 
