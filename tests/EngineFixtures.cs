@@ -43,6 +43,7 @@ public abstract class TestUnit : UnitBase
 	public static VectorFixed At( double x, double y ) { return new VectorFixed( x, y, 0 ); }
 	public Fixed cachedDamage { get { return damage; } }
 	public Fixed cachedSize { get { return size; } }
+	public VectorFixed velocity { get { return impulse; } set { impulse = value; } }
 	public int sounds;
 
 	public override void show( bool asSelected ) { }

@@ -18,6 +18,14 @@ public class EngineTests
 		VectorFixed p = d.getPosition();
 		w.Tick( 50 );
 		Assert.True( World.Distance( d, p ) < 0.05 );
+		// Drifting away from a near target, it brakes instead of speeding on.
+		Drone e = w.Add( new Drone( At( 50, 0 ), w.me ) );
+		w.Order( UnitBase.Action.MOVING, e, null, 51, 0 );
+		e.velocity = new VectorFixed( -4, -0.3, 0 );
+		w.Tick( 1 );
+		Assert.True( ~e.velocity < 4, "speed " + ( double )~e.velocity );
+		w.Tick( 400 );
+		Assert.True( World.Distance( e, At( 51, 0 ) ) < 1, "left at " + World.Distance( e, At( 51, 0 ) ) );
 	}
 
 	[Fact]

@@ -67,6 +67,8 @@ public class Peer : MarshalByRefObject
 		client.connect( "127.0.0.1", port, version );
 	}
 
+	public void MoveTo( int port ) { server.setDefaultPort( port ); }
+	public void CloseLink( int i ) { server.getLinks()[ i ].getClient().Close(); }
 	public int Links() { return server.getLinks().Count; }
 	public string Events() { return server.getEventString(); }
 	public int Frame() { return engine.worldTimer; }
@@ -256,6 +258,40 @@ public class NetworkTests
 		}
 		Assert.Equal( 0, host.Links() );
 		Assert.Contains( "sendToAll", host.Events() );
+
+		// A listening host moved to another port; the links of a chat's broadcast that fail are
+		// dropped, and a link that sends a negative length is dropped in control.
+		port = FreePort();
+		host.MoveTo( port );
+		TcpClient[] raw = new TcpClient[ 3 ];
+		for ( int n = 0; n < raw.Length; n++ )
+		{
+			raw[ n ] = new TcpClient( "127.0.0.1", port );
+			for ( int i = 0; i < 100 && host.Links() == n; i++ )
+			{
+				Thread.Sleep( 10 );
+				host.Tick();
+			}
+		}
+		Assert.Equal( 3, host.Links() );
+		host.CloseLink( 0 );
+		host.CloseLink( 1 );
+		byte[] data = new NetworkPacket { type = NetworkPacket.PacketType.CHAT_MSG, chatMessage = "hi" }.serialize();
+		raw[ 2 ].GetStream().Write( BitConverter.GetBytes( data.Length ).Concat( data ).ToArray(), 0, 4 + data.Length );
+		for ( int i = 0; i < 100 && host.Links() == 3; i++ )
+		{
+			Thread.Sleep( 10 );
+			host.Tick();
+		}
+		Assert.Equal( 1, host.Links() );
+		raw[ 2 ].GetStream().Write( BitConverter.GetBytes( -5 ), 0, 4 );
+		for ( int i = 0; i < 100 && host.Links() > 0; i++ )
+		{
+			Thread.Sleep( 10 );
+			host.Tick();
+		}
+		Assert.Equal( 0, host.Links() );
+		Assert.Contains( "@ control", host.Events() );
 		host.Close();
 	}
 

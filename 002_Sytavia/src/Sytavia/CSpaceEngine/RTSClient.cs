@@ -23,6 +23,7 @@ public abstract class RTSClient
 		link = new TcpLink(client, name);
 		userData = ud;
 		engine = e;
+		this.gameVersion = gameVersion;
 		e.setClient(this);
 	}
 

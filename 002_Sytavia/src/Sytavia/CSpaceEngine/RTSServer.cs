@@ -82,6 +82,10 @@ namespace Sytavia.CSpaceEngine
                 mpServer.Stop();
             }
             mpServer = new TcpListener(IPAddress.Any, np);
+            if (networkingEnabled)
+            {
+                mpServer.Start();
+            }
         }
 
         public void enableNetworkListener(bool p)
@@ -153,9 +157,22 @@ namespace Sytavia.CSpaceEngine
             // linkeken fogadott packeteket feldolgozzuk.
             for (int i = links.Count - 1; i >= 0; i--)
             {
+                // sendToAll may have dropped links below this index
+                if (i >= links.Count)
+                    continue;
                 TcpLink l;
                 l = links[i];
-                l.makePackets();
+                try
+                {
+                    l.makePackets();
+                }
+                catch (Exception e)
+                {
+                    eventString += e.Message + " @ control\r\n" + l.name + "lekapcsolódott";
+                    l.getClient().Close();
+                    links.Remove(l);
+                    continue;
+                }
                 NetworkPacket np;
                 while (l.getPacket(out np))
                 {
@@ -241,6 +258,7 @@ namespace Sytavia.CSpaceEngine
             }
             foreach (TcpLink link in links2rem)
             {
+                link.getClient().Close();
                 links.Remove(link);
             }
             return ret;
@@ -318,6 +336,7 @@ namespace Sytavia.CSpaceEngine
 
             foreach (TcpLink link in links2rem)
             {
+                link.getClient().Close();
                 links.Remove(link);
             }
             return ret;

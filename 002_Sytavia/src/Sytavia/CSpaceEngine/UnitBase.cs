@@ -1017,7 +1017,7 @@ namespace Sytavia.CSpaceEngine
 				// stopping distance a*t*t/2, with t = speed/acceleration, reaches the remaining
 				// distance. Impact moves never brake, so projectiles hit at full speed.
 				bool isDecelerating =
-					impAngleDiff < Fixed.PIPER2 &&
+					Fixed.abs( impAngleDiff ) < Fixed.PIPER2 &&
 					acceleration * time * time * 0.5 >= spaceDiff &&
 				   	!impactMove;
 				
