@@ -33,8 +33,9 @@ namespace Sytavia.NSTimer
 			if ( Interval == 0 )
 				return true;
 
-			// Strict comparison: at exactly GTC + Interval the timer is not yet elapsed.
-			if ( GetTickCount() > GTC + Interval )
+			// Strict comparison: at exactly GTC + Interval the timer is not yet elapsed. The unsigned
+			// difference stays right when the tick count wraps.
+			if ( GetTickCount() - GTC > Interval )
 				return true;
 			else
 				return false;

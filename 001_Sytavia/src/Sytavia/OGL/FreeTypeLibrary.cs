@@ -26,6 +26,10 @@ namespace Sytavia.OGL
 			out IntPtr alibrary);
 
 		[DllImport(libname)]
+		public static extern Int32 FT_Done_FreeType(
+			IntPtr library);
+
+		[DllImport(libname)]
 		public static extern Int32 FT_New_Face(
 			IntPtr library,
 			[MarshalAs(UnmanagedType.LPStr)] string filepathname,

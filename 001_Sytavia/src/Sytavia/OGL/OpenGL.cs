@@ -68,11 +68,13 @@ namespace Sytavia.OGL
 			GCHandle h = GCHandle.Alloc( attributesList, GCHandleType.Pinned );
 
 			IntPtr vis = OpenGLLibrary.glXChooseVisual( dpyhandle, OpenGLLibrary.XDefaultScreen( dpyhandle ), h.AddrOfPinnedObject() );
-			if ( vis == IntPtr.Zero )
-				throw new Exception( "glXChooseVisual failed!" );
-			visInfo = vis;
-
 			h.Free();
+			if ( vis == IntPtr.Zero )
+			{
+				OpenGLLibrary.XCloseDisplay( dpyhandle );
+				throw new Exception( "glXChooseVisual failed!" );
+			}
+			visInfo = vis;
 
 			// Now create OpenGL context.
 			hglrc = OpenGLLibrary.glXCreateContext( dpyhandle, visInfo, IntPtr.Zero, true );

@@ -127,6 +127,9 @@ namespace Sytavia.OGL
 		[DllImport( X11libname )]
 		public static extern int XDefaultScreen( IntPtr display );
 
+		[DllImport( X11libname )]
+		public static extern int XCloseDisplay( IntPtr display );
+
 		[DllImport( libname )]
 		public static extern bool glXQueryExtension( IntPtr dpy, IntPtr errorBase, IntPtr eventBase );
 

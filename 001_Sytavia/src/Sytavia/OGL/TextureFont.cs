@@ -91,7 +91,9 @@ namespace Sytavia.OGL
 		private IntPtr loadFaceFromMemory(System.IO.Stream s) //load face from memory
 		{
 			byte[] fontbytes = new byte[s.Length];
-			s.Read(fontbytes, 0, (int)s.Length);
+			int read = 0, n;
+			while(read < fontbytes.Length && (n = s.Read(fontbytes, read, fontbytes.Length - read)) > 0)
+				read += n;
 			fontpin = GCHandle.Alloc(fontbytes, GCHandleType.Pinned);
 			// The face keeps pointing into fontbytes, which is why the pin is not released here.
 			FreeTypeLibrary.FT_New_Memory_Face(library, fontpin.AddrOfPinnedObject(), (int)s.Length, 0, out face);
@@ -446,10 +448,10 @@ namespace Sytavia.OGL
 		//Destructor
 		~TextureFont()
 		{
-			// FT_Done_Face runs before the pin is freed, because the face still reads the pinned
-			// bytes.
-			if(loadedFromMemory)
-				FreeTypeLibrary.FT_Done_Face(face);     //Only done in case of FromMemory
+			// FT_Done_Face runs before the pin is freed, because a face loaded from a stream still
+			// reads the pinned bytes.
+			FreeTypeLibrary.FT_Done_Face(face);
+			FreeTypeLibrary.FT_Done_FreeType(library);
 			if(fontpin.IsAllocated)
 				fontpin.Free(); //gcHandle of fontpinning
 
